@@ -279,10 +279,11 @@ SQLRETURN SQL_API SQLExecDirect(SQLHSTMT h, SQLCHAR* sql, SQLINTEGER len) {
 SQLRETURN SQL_API SQLTables(SQLHSTMT h, SQLCHAR*, SQLSMALLINT, SQLCHAR*, SQLSMALLINT, SQLCHAR*, SQLSMALLINT, SQLCHAR*, SQLSMALLINT) {
     Handle* s = (Handle*)h;
     s->res = Table{"", {"TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME", "TABLE_TYPE", "REMARKS"}}; s->row = -1;
-    for (auto& t : s->conn->book) {
-        std::string name = t.name + "$";
-        if (s->conn->excel) s->res.rows.push_back({{}, {}, {name.find(' ') == std::string::npos ? name : "'" + name + "'"}, {"TABLE"}, {}});
-    }
+    if (s->conn->excel)  // a text connection's book holds only the file last used, so it lists none
+        for (auto& t : s->conn->book) {
+            std::string name = t.name + "$";
+            s->res.rows.push_back({{}, {}, {name.find(' ') == std::string::npos ? name : "'" + name + "'"}, {"TABLE"}, {}});
+        }
     return SQL_SUCCESS;
 }
 
