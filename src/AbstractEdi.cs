@@ -112,10 +112,12 @@ namespace Adviser.NetStd.EDI
         /// </summary>
         public virtual byte[] Write(List<T> models, bool delete = true)
         {
+            // With no sheet name given, the sheet is named after the file.
+            if (string.IsNullOrEmpty(SheetName)) { SheetName = Path.GetFileNameWithoutExtension(Filename); }
             using (OdbcConnection connection = new OdbcConnection(GetConnectionString()))
+            using (OdbcCommand command = new OdbcCommand())
             {
                 connection.Open();
-                OdbcCommand command = new OdbcCommand();
                 command.Connection = connection;
                 // Every column is declared varchar, so values are written as text whatever their
                 // property type.
@@ -227,12 +229,13 @@ namespace Adviser.NetStd.EDI
                     ada.SelectCommand = command;
                     try
                     {
-                        // Any failure while filling is swallowed, which leaves no table for
-                        // GetTable to find, so Read then meets a null table.
+                        // A table kept from an earlier Read is dropped so its rows are not doubled.
+                        DataSet.Tables.Clear();
                         ada.Fill(DataSet, SheetName);
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     ada.Dispose();
                 }

@@ -92,5 +92,9 @@ public class EdiTests
         AssertPeople(new ExcelEdi<Person>(path, "People{0}", "$").Read());
         AssertPeople(new ExcelEdi<Person>(path).Read());
         Assert.Equal("Cy", new ExcelEdi<Person>(path, "Others$").Read().Single().Name);
+        Assert.Throws<System.Data.Odbc.OdbcException>(() => new ExcelEdi<Person>(path, "Missing$").Read());
+        var plain = TempPath("plain.xlsx");
+        new ExcelEdi<Person>(plain).Write(People, false);
+        AssertPeople(new ExcelEdi<Person>(plain).Read());
     }
 }
